@@ -112,6 +112,7 @@ namespace BelteVio
 
             _fileNameAndPath = fileNameAndPath;
             _rawIdBeingProcessed = raw_id;
+            _bytesProcessed = 0;
 
             fileName = fileNameAndPath.Substring(fileNameAndPath.LastIndexOf("\\") + 1);
            
@@ -189,11 +190,6 @@ namespace BelteVio
                                 }
 
                                 _bytesProcessed = totalBytes;
-                                if (!_pw.ProgressDisposed)
-                                {
-                                    _pw.Close();
-                                    _pw = null;
-                                }
 
                             }
 
@@ -217,7 +213,12 @@ namespace BelteVio
 
                 if (fs != null)
                     fs.Close();
-                
+
+                if (!_pw.ProgressDisposed)
+                {
+                    _pw.Close();
+                    _pw = null;
+                }
             }
 
         }
@@ -382,6 +383,7 @@ namespace BelteVio
         {
             FileToBlobArguments arguments = new FileToBlobArguments(rawId, fileNameAndPath, conn, transaction);
             string fileName = "";
+            _bytesProcessed = 0;
 
 
             fileName = fileNameAndPath.Substring(fileNameAndPath.LastIndexOf("\\") + 1);
@@ -597,12 +599,6 @@ namespace BelteVio
 
                             else
                                 _bytesProcessed = -1;
-
-                            if (!_pw.ProgressDisposed)
-                            {
-                                _pw.Close();
-                                _pw = null;
-                            }
                             
                         }
                         
@@ -615,6 +611,14 @@ namespace BelteVio
             {
                 okToCommit = false;
                 _bytesProcessed = -1;
+            }
+            finally
+            {
+                if (!_pw.ProgressDisposed)
+                {
+                    _pw.Close();
+                    _pw = null;
+                }
             }
           
         }
