@@ -1,5 +1,4 @@
 using System;
-using BelteVio;
 
 namespace BelteVio.Example
 {
