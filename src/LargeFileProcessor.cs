@@ -120,11 +120,11 @@ namespace BelteVio
             _workerBlobToFile.DoWork += new DoWorkEventHandler(workerBlobToFile_DoWork);
 
            
-            _pw = new ProgressWindow(fileName);
+            ProgressWindow pw = _pw = new ProgressWindow(fileName);
 
             _workerBlobToFile.RunWorkerAsync(raw_id);
 
-            _pw.ShowDialog();
+            pw.ShowDialog();
             
             return _bytesProcessed;
             
@@ -388,14 +388,14 @@ namespace BelteVio
 
             fileName = fileNameAndPath.Substring(fileNameAndPath.LastIndexOf("\\") + 1);
 
-            _pw = new ProgressWindow(fileName);
+            ProgressWindow pw = _pw = new ProgressWindow(fileName);
 
             _workerFileToBlob = new BackgroundWorker();
             _workerFileToBlob.DoWork += new DoWorkEventHandler(_workerFileToBlob_DoWork);
             _workerFileToBlob.RunWorkerAsync(arguments);
 
            
-            _pw.ShowDialog();
+            pw.ShowDialog();
 
             return _bytesProcessed;
 
