@@ -384,7 +384,7 @@ namespace BelteVio
             FileToBlobArguments arguments = new FileToBlobArguments(rawId, fileNameAndPath, conn, transaction);
             string fileName = "";
             _bytesProcessed = 0;
-
+            okToCommit = false;
 
             fileName = fileNameAndPath.Substring(fileNameAndPath.LastIndexOf("\\") + 1);
 
@@ -419,8 +419,9 @@ namespace BelteVio
                   
                     if (conn != null)
                     {
-                        okToTransact = true;
-                        return WriteMMBlobRecord(conn, trans, fs, rawId);
+                        long bytesWritten = WriteMMBlobRecord(conn, trans, fs, rawId);
+                        okToTransact = bytesWritten > 0;
+                        return bytesWritten;
                     }
                 }
                 else
@@ -783,7 +784,7 @@ namespace BelteVio
             FileStream fs = null;
             OracleConnection conn = null;
             OracleTransaction trans = null;
-            
+            okToCommit = false;
 
             try
             {
@@ -830,8 +831,7 @@ namespace BelteVio
 
                                 ext = ext.ToUpper();
 
-                                WriteTextRecord(conn, trans, rawId1, text);
-                                if (WriteMMRecord(conn, trans, rawId1, mmDescription, ext))
+                                if (WriteTextRecord(conn, trans, rawId1, text) && WriteMMRecord(conn, trans, rawId1, mmDescription, ext))
                                 {
                                     
                                     if (InsMMBlobRecord(fileNameAndPath,rawId1, conn, trans ) != -1)

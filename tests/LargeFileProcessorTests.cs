@@ -180,6 +180,12 @@ namespace BelteVio.Tests
             string missing = file + ".missing";
             double rawId = processor.WriteFileToBlob(file, NewDescription(), "", "tester", 1, 1);
 
+            // A file without an extension gets no mm record; after the success above, nothing of it may stay.
+            string noExtension = Path.ChangeExtension(file, null);
+            File.Copy(file, noExtension);
+            Assert.Equal(0, processor.WriteFileToBlob(noExtension, NewDescription(), LongText, "tester", 1, 1));
+            Assert.Equal(0L, Query("SELECT COUNT(*) FROM raw_material WHERE raw_id > @rawId", rawId));
+
             Assert.Equal(0, processor.WriteBlobToFile(file + ".copy", NewRecord(NewDescription())));
             Assert.Equal(-1, processor.WriteFileToBlob(missing, NewDescription(), "", "tester", 1, 1));
             Assert.Equal(-1, processor.InsMMBlobRecord(missing, rawId, null, null));
