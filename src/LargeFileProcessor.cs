@@ -171,7 +171,7 @@ namespace BelteVio
                                 index = 0;
                                 totalBytes = 0;
 
-                                _pw.BytesProcessing = (decimal) lobLength;
+                                _pw.BytesProcessing = lobLength;
 
                                 fs = new FileStream(_fileNameAndPath, FileMode.Create, FileAccess.Write);
 
@@ -186,7 +186,7 @@ namespace BelteVio
 
                                     index += readBytes;
 
-                                    _pw.UpdateBytesProcessed((decimal)readBytes);
+                                    _pw.UpdateBytesProcessed(readBytes);
                                 }
 
                                 _bytesProcessed = totalBytes;
@@ -279,7 +279,7 @@ namespace BelteVio
                 {
                     while (reader.Read())
                     {
-                        double rawId = (double)reader.GetDouble(0);
+                        double rawId = reader.GetDouble(0);
                         if (TextMatches(conn, transaction, rawId, text))
                         {
                             duplicates.Add(rawId);
@@ -536,7 +536,7 @@ namespace BelteVio
                 {
 
                     if (_pw != null)
-                        _pw.BytesProcessing = (decimal)fs.Length;
+                        _pw.BytesProcessing = fs.Length;
                        
                     if (args.conn != null)
                     {               
@@ -583,7 +583,7 @@ namespace BelteVio
 
                                             index += readBytes;
 
-                                            _pw.UpdateBytesProcessed((decimal) readBytes);
+                                            _pw.UpdateBytesProcessed(readBytes);
                                         }
 
                                     }
@@ -661,7 +661,7 @@ namespace BelteVio
             double val = -1;
             if (reader.Read())
             {
-                val = (double)reader.GetInt16(0);
+                val = reader.GetInt16(0);
             }
 
             reader.Close();
