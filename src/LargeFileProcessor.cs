@@ -815,10 +815,10 @@ namespace BelteVio
                         }
 
                         CheckAndInsertExtension(conn, trans, fileExt);
-                        double rawId1 = GetNewRawId(conn, trans);
-                        if (rawId1 > 0)
+                        double newRawId = GetNewRawId(conn, trans);
+                        if (newRawId > 0)
                         {
-                            if (WriteRawMaterialRecord(conn, trans, rawId1, rawTypeId, languageId, username))
+                            if (WriteRawMaterialRecord(conn, trans, newRawId, rawTypeId, languageId, username))
                             {
                                 string ext = Path.GetExtension(fileNameAndPath);
                                 if (ext.StartsWith("."))
@@ -831,13 +831,13 @@ namespace BelteVio
 
                                 ext = ext.ToUpper();
 
-                                if (WriteTextRecord(conn, trans, rawId1, text) && WriteMMRecord(conn, trans, rawId1, mmDescription, ext))
+                                if (WriteTextRecord(conn, trans, newRawId, text) && WriteMMRecord(conn, trans, newRawId, mmDescription, ext))
                                 {
                                     
-                                    if (InsMMBlobRecord(fileNameAndPath,rawId1, conn, trans ) != -1)
+                                    if (InsMMBlobRecord(fileNameAndPath,newRawId, conn, trans ) != -1)
                                     {
                                         okToCommit = true;
-                                        return rawId1;
+                                        return newRawId;
                                     }
                                    
                                 }
