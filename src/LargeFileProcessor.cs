@@ -80,10 +80,7 @@ namespace BelteVio
                     reader = cmd.ExecuteReader();
                     if (reader.Read() && !(reader.IsDBNull(0)))
                     {
-                        OracleLob lob;
-
-                        lob = reader.GetOracleLob(0);
-                        return lob.Length;
+                        return reader.GetOracleLob(0).Length;
                     }
 
                 }
@@ -150,26 +147,16 @@ namespace BelteVio
                     reader = cmd.ExecuteReader();
                     if (reader.Read() && !(reader.IsDBNull(0)))
                     {
-                        OracleLob lob = null;
-
-                        lob = reader.GetOracleLob(0);
+                        OracleLob lob = reader.GetOracleLob(0);
                         if (lob != null)
                         {
-                            long lobLength;
-
-
-                            lobLength = lob.Length;
+                            long lobLength = lob.Length;
                                                        
                             if ( lobLength > sizeThreshold * 1024 * 1024)
                             {
-                                int bufferSize;
-                                long index;
-                                long totalBytes;
-
-                                bufferSize = (64 * 1024) * 8; //512 KB
-
-                                index = 0;
-                                totalBytes = 0;
+                                int bufferSize = (64 * 1024) * 8; //512 KB
+                                long index = 0;
+                                long totalBytes = 0;
 
                                 _pw.BytesProcessing = lobLength;
 
@@ -371,8 +358,7 @@ namespace BelteVio
             {
                 if (reader.Read())
                 {
-                    double rawId = reader.GetDouble(0);
-                    return rawId;
+                    return reader.GetDouble(0);
                 }
             }
 
@@ -759,10 +745,6 @@ namespace BelteVio
         {
             try
             {
-                OracleCommand cmd = conn.CreateCommand();
-                cmd.CommandType = System.Data.CommandType.Text;
-
-
                 OracleCommand insCmd = conn.CreateCommand();
 
                 insCmd.CommandText = "INSERT INTO helper (file_extension, edit_helper_app, view_helper_app) VALUES (:fileExtension, null, null )";
