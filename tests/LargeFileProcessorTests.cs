@@ -181,8 +181,7 @@ namespace BelteVio.Tests
             double rawId = processor.WriteFileToBlob(file, NewDescription(), "", "tester", 1, 1);
 
             // A file without an extension gets no mm record; after the success above, nothing of it may stay.
-            string noExtension = Path.ChangeExtension(file, null);
-            File.Copy(file, noExtension);
+            string noExtension = NewFile("");
             Assert.Equal(0, processor.WriteFileToBlob(noExtension, NewDescription(), LongText, "tester", 1, 1));
             Assert.Equal(0L, Query("SELECT COUNT(*) FROM raw_material WHERE raw_id > @rawId", rawId));
 
